@@ -20,6 +20,9 @@ public class Server
     private readonly Dictionary<string, Dictionary<string, object>> sessioni = new Dictionary<string, Dictionary<string, object>>();
     private readonly HashSet<string> gettoni = new HashSet<string>();
 
+    /// <summary>
+    /// Answers one request at a time, on a thread of its own.
+    /// </summary>
     public Server(int porta)
     {
         ascolto.Prefixes.Add("http://127.0.0.1:" + porta + "/");
@@ -63,7 +66,7 @@ public class Server
             else if (percorso == "/turnstile")
             {
                 var g = Guid.NewGuid().ToString("N");
-                lock (gettoni) gettoni.Add(g);
+                gettoni.Add(g);
                 tipo = "text/html; charset=utf-8";
                 r = "<html><body><p>Vetrino</p><button onclick=\"location='/turnstile?token=" + g + "'\">Non sono un robot</button></body></html>";
             }
@@ -106,15 +109,15 @@ public class Server
             if (segno == null || !Parole(segno["t"]).Intersect(parole).Any())
                 return new Dictionary<string, object> { ["fine"] = true, ["bolle"] = new[] { "Non l'ho trovato tra le " + scritte.Count + " scritte che vedo." } };
             id = Guid.NewGuid().ToString("N");
-            lock (sessioni) sessioni[id] = segno;
+            sessioni[id] = segno;
             bolla = "Premi «" + segno["t"] + "».";
         }
         else
         {
-            lock (sessioni) if (!sessioni.TryGetValue(id, out segno)) { stato = 404; return Errore("unknown session"); }
+            if (!sessioni.TryGetValue(id, out segno)) { stato = 404; return Errore("unknown session"); }
             if (Regex.IsMatch((string)q["testo"], @"^\s*(fatto|ok|ho fatto)", RegexOptions.IgnoreCase))
             {
-                lock (sessioni) sessioni.Remove(id);
+                sessioni.Remove(id);
                 return new Dictionary<string, object> { ["fine"] = true, ["id"] = id, ["bolle"] = new[] { "Bene, fatto!" } };
             }
             double x = Convert.ToDouble(segno["x"]) + Convert.ToDouble(segno["w"]) / 2, y = Convert.ToDouble(segno["y"]) + Convert.ToDouble(segno["h"]) / 2;

@@ -93,6 +93,13 @@ intptr_t CallNextHookEx(void *h, int c, intptr_t w, void *l) { return 0; }
 void *GetModuleHandle(const void *name) { return (void *)1; }
 int DwmSetWindowAttribute(Window w, int a, int *v, int n) { return 0; }
 
+static void Prendi(int code, unsigned mm, int prendi) {
+    for (int k = 0; k < 4; k++) {
+        unsigned mk = mm | (k & 1 ? LockMask : 0) | (k & 2 ? Mod2Mask : 0);
+        if (prendi) XGrabKey(d, code, mk, root, False, GrabModeAsync, GrabModeAsync); else XUngrabKey(d, code, mk, root);
+    }
+}
+
 /* XGrabKey on the root for the key and its modifiers, with and without Caps and Num Lock; false when
    another client holds it. Virtual-key codes of letters and digits are their capitals and digits. */
 int RegisterHotKey(Window w, int id, unsigned mods, unsigned vk) {
@@ -100,10 +107,10 @@ int RegisterHotKey(Window w, int id, unsigned mods, unsigned vk) {
     L;
     int code = XKeysymToKeycode(d, vk >= 'A' && vk <= 'Z' ? vk + 32 : vk), ok;
     errore = 0;
-    for (int k = 0; k < 4; k++) XGrabKey(d, code, mm | (k & 1 ? LockMask : 0) | (k & 2 ? Mod2Mask : 0), root, False, GrabModeAsync, GrabModeAsync);
+    Prendi(code, mm, 1);
     XSync(d, False);
     if ((ok = !errore && code && ntasti < 16)) tasti[ntasti++] = (typeof(tasti[0])){ w, id, code, mm };
-    else for (int k = 0; k < 4; k++) XUngrabKey(d, code, mm | (k & 1 ? LockMask : 0) | (k & 2 ? Mod2Mask : 0), root);
+    else Prendi(code, mm, 0);
     XSync(d, False);
     U;
     return ok;
@@ -114,7 +121,7 @@ int UnregisterHotKey(Window w, int id) {
     L;
     for (int i = 0; i < ntasti; i++)
         if (tasti[i].w == w && tasti[i].id == id) {
-            for (int k = 0; k < 4; k++) XUngrabKey(d, tasti[i].code, tasti[i].mods | (k & 1 ? LockMask : 0) | (k & 2 ? Mod2Mask : 0), root);
+            Prendi(tasti[i].code, tasti[i].mods, 0);
             tasti[i--] = tasti[--ntasti]; ok = 1;
         }
     XSync(d, False);
