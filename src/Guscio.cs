@@ -64,7 +64,7 @@ class Guscio : Form
         filo.Voci.Add(new Voce(false, c == 200 ? string.Join("\n", Rete.GetList(r, "bolle"))
             : Localization.Pick("I can't: ", "non ci riesco: ") + (Rete.GetString(r, "error") ?? Localization.Pick("Vetrino isn't answering", "Vetrino non risponde"))));
         Aggiorna();
-        if (c == 200 && r.TryGetValue("schermo", out var s) && s is true) Program.Pannello.Chiedi(text);
+        if (c == 200 && r != null && r.TryGetValue("schermo", out var s) && s is true) Program.Pannello.Chiedi(text);
     }
 
     private void Aggiorna() { filo.Attesa = attese > 0; filo.Fondo(); }

@@ -30,7 +30,7 @@ public class Prove
         while (P == null || !P.IsHandleCreated) Thread.Sleep(100);
         // A Windows Forms program of another process, with a "Salva" button, under the pointer.
         Process.Start("csharp", "-r:System.Windows.Forms -e \"var f = new System.Windows.Forms.Form { Text = \\\"Prova\\\", StartPosition = 0, Left = 700, Top = 450 }; f.Controls.Add(new System.Windows.Forms.Button { Text = \\\"Salva\\\", Left = 40, Top = 40 }); System.Windows.Forms.Application.Run(f);\"");
-        Thread.Sleep(4000); Xdotool("mousemove 850 650"); Thread.Sleep(600);
+        Xdotool("search --sync --name Prova"); Xdotool("mousemove 850 650"); Thread.Sleep(600);
     }
 
     static T Su<T>(Func<T> f) => (T)P.Invoke(f);
