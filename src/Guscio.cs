@@ -42,7 +42,7 @@ class Guscio : Form
         base.OnFormClosing(e);
     }
 
-    public void Mostra() { Show(); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Activate(); Win322.SetForegroundWindow(Handle); campo.Focus(); }
+    public void Mostra() { Show(); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Activate(); Win32.SetForegroundWindow(Handle); campo.Focus(); }
 
     private void Invia() { var t = campo.Text.Trim(); if (t.Length == 0) return; campo.Text = ""; MandaInChat(t); }
 

@@ -36,7 +36,7 @@ class Pannello : Form
     /// a delegate built only inside SetWindowsHookEx could be collected and the next mouse event
     /// would call freed code.
     /// </summary>
-    private readonly Win322.HookProc gancio;
+    private readonly Win32.HookProc gancio;
     private Rectangle barra;
 
     private readonly Overlay overlay = new Overlay();
@@ -57,7 +57,7 @@ class Pannello : Form
     {
         this.lab = lab;
         this.domanda = domanda;
-        ultimaApp = Win322.GetForegroundWindow();
+        ultimaApp = Win32.GetForegroundWindow();
 
         Text = "Vetrino";
         FormBorderStyle = FormBorderStyle.None;
@@ -103,15 +103,15 @@ class Pannello : Form
         icona.ContextMenuStrip.Items.Add(Localization.Pick("Quit", "Esci"), null, (s, e) => { icona.Visible = false; Program.Esci(); });
         icona.MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) Program.Guscio.Mostra(); };
         icona.Visible = true;
-        Application.ApplicationExit += (s, e) => { icona.Visible = false; if (hook != IntPtr.Zero) { Win322.UnhookWindowsHookEx(hook); hook = IntPtr.Zero; } };
+        Application.ApplicationExit += (s, e) => { icona.Visible = false; if (hook != IntPtr.Zero) { Win32.UnhookWindowsHookEx(hook); hook = IntPtr.Zero; } };
 
         var t = new Timer { Interval = 250 };
         t.Tick += (s, e) =>
         {
             // Remembers the last foreground window of another process, so ultimaApp still names
             // the user's app while the panel has focus.
-            var f = Win322.GetForegroundWindow();
-            uint pid; Win322.GetWindowThreadProcessId(f, out pid);
+            var f = Win32.GetForegroundWindow();
+            uint pid; Win32.GetWindowThreadProcessId(f, out pid);
             if (f != IntPtr.Zero && pid != (uint)mio) ultimaApp = f;
         };
         t.Start();
@@ -125,16 +125,16 @@ class Pannello : Form
                     // For WH_MOUSE_LL, lParam points to MSLLHOOKSTRUCT, whose first field is the
                     // POINT in screen coordinates, so reading just a POINT gets the click
                     // position.
-                    Win322.POINT p = (Win322.POINT)Marshal.PtrToStructure(l, typeof(Win322.POINT));
+                    Win32.POINT p = (Win32.POINT)Marshal.PtrToStructure(l, typeof(Win32.POINT));
                     // The click is handled later on the message queue so the hook returns at once;
                     // the catch covers the handle being destroyed between the check above and this
                     // call.
                     try { BeginInvoke((Action)(() => Cliccato(p))); } catch { }
                 }
             // Always passed on, so the click still reaches the app under the cursor.
-            return Win322.CallNextHookEx(IntPtr.Zero, c, w, l);
+            return Win32.CallNextHookEx(IntPtr.Zero, c, w, l);
         };
-        hook = Win322.SetWindowsHookEx(Win322.WH_MOUSE_LL, gancio, Win322.GetModuleHandle(null), 0);
+        hook = Win32.SetWindowsHookEx(Win32.WH_MOUSE_LL, gancio, Win32.GetModuleHandle(null), 0);
         if (hook == IntPtr.Zero) Program.Log("gancio", "SetWindowsHookEx fallita: il clic sul riquadro non conta come «fatto»");
 
         Disponi();
@@ -147,11 +147,11 @@ class Pannello : Form
         int angoli = 2;
         // Attribute 33 with value 2 asks DWM for rounded corners. The result is ignored, so
         // corners stay square where this is unsupported.
-        Win322.DwmSetWindowAttribute(Handle, 33, ref angoli, sizeof(int));
+        Win32.DwmSetWindowAttribute(Handle, 33, ref angoli, sizeof(int));
         // When this is false, Passo hides the panel by opacity before each capture.
-        escluso = Win322.Escludi(Handle);                 // niente foto del proprio pannello
+        escluso = Win32.Escludi(Handle);                 // niente foto del proprio pannello
         // 0x1501 is EM_SETCUEBANNER; wParam 1 keeps the hint visible while the field has focus.
-        Win322.SendMessage(campo.Handle, 0x1501, (IntPtr)1,
+        Win32.SendMessage(campo.Handle, 0x1501, (IntPtr)1,
                       Localization.Pick("ask anything, or what you want to do on your PC", "chiedi qualcosa, o cosa vuoi fare sul PC"));   // Cue
     }
 
@@ -159,10 +159,10 @@ class Pannello : Form
     {
         // Unregistered first so this can run again after the shortcut changes. Id 1 toggles the
         // panel and id 2 captures, matching WndProc.
-        Win322.UnregisterHotKey(Handle, 1);
-        Win322.UnregisterHotKey(Handle, 2);
-        bool ok1 = Win322.RegisterHotKey(Handle, 1, Scorciatoia.Mod | Win322.MOD_NOREPEAT, Scorciatoia.Tasto);
-        bool ok2 = Win322.RegisterHotKey(Handle, 2, Scorciatoia.Mod | Win322.MOD_NOREPEAT, 0x46);   // F: foto
+        Win32.UnregisterHotKey(Handle, 1);
+        Win32.UnregisterHotKey(Handle, 2);
+        bool ok1 = Win32.RegisterHotKey(Handle, 1, Scorciatoia.Mod | Win32.MOD_NOREPEAT, Scorciatoia.Tasto);
+        bool ok2 = Win32.RegisterHotKey(Handle, 2, Scorciatoia.Mod | Win32.MOD_NOREPEAT, 0x46);   // F: foto
         if (!ok1 || !ok2)
         {
             Program.Log("tasti", "RegisterHotKey V=" + ok1 + " F=" + ok2 + " (un'altra app ha gia' Ctrl+Alt+V/F?)");
@@ -194,7 +194,7 @@ class Pannello : Form
 
     protected override void WndProc(ref Message m)
     {
-        if (m.Msg == Win322.WM_HOTKEY)
+        if (m.Msg == Win32.WM_HOTKEY)
         {
             if (m.WParam.ToInt32() == 2) Program.CatturaEAllega();
             else if (Visible) Chiudi(); else Apri();
@@ -234,7 +234,7 @@ class Pannello : Form
     {
         if (e.Button != MouseButtons.Left) return;
         // Lets the borderless form be dragged from its background as if by a title bar.
-        Win322.ReleaseCapture(); Win322.SendMessage(Handle, Win322.WM_NCLBUTTONDOWN, (IntPtr)Win322.HTCAPTION, IntPtr.Zero);
+        Win32.ReleaseCapture(); Win32.SendMessage(Handle, Win32.WM_NCLBUTTONDOWN, (IntPtr)Win32.HTCAPTION, IntPtr.Zero);
     }
 
     private void Disponi()
@@ -285,7 +285,7 @@ class Pannello : Form
     {
         // The open time is reset only when the panel goes from hidden to shown.
         if (!Visible) apertoDa = Voce.CurrentUnixMillis();
-        Show(); Activate(); Win322.SetForegroundWindow(Handle); campo.Focus();
+        Show(); Activate(); Win32.SetForegroundWindow(Handle); campo.Focus();
     }
 
     public void Chiedi(string testo)
@@ -300,7 +300,7 @@ class Pannello : Form
         string tipo = "", risp = null;
         try
         {
-            uint pid; Win322.GetWindowThreadProcessId(ultimaApp, out pid);
+            uint pid; Win32.GetWindowThreadProcessId(ultimaApp, out pid);
             // If the process is gone, the app name stays empty and the request is still sent.
             tipo = System.Diagnostics.Process.GetProcessById((int)pid).ProcessName;
         }
@@ -321,7 +321,7 @@ class Pannello : Form
         else { Program.Guscio.MandaInChat(t); Chiudi(); }
     }
 
-    private void Cliccato(Win322.POINT p)
+    private void Cliccato(Win32.POINT p)
     {
         if (bersaglio == null || occupato || !Visible) return;
         var a = Screen.PrimaryScreen.Bounds;
@@ -419,11 +419,11 @@ class Pannello : Form
         {
             using (var g = Graphics.FromImage(grande))
             {
-                IntPtr dc = g.GetHdc(), src = Win322.GetDC(IntPtr.Zero);
+                IntPtr dc = g.GetHdc(), src = Win32.GetDC(IntPtr.Zero);
                 // 0x40CC0020 is SRCCOPY with CAPTUREBLT, so layered windows are included in the
                 // copy.
-                Win322.BitBlt(dc, 0, 0, r.Width, r.Height, src, r.X, r.Y, 0x40CC0020);
-                Win322.ReleaseDC(IntPtr.Zero, src);
+                Win32.BitBlt(dc, 0, 0, r.Width, r.Height, src, r.X, r.Y, 0x40CC0020);
+                Win32.ReleaseDC(IntPtr.Zero, src);
                 g.ReleaseHdc(dc);
             }
             // Scaled so the width is at most 1600 and never enlarged, e.g. 2560x1440 becomes
@@ -448,18 +448,18 @@ class Pannello : Form
         var sc = Screen.PrimaryScreen.Bounds;
         var radici = new List<IntPtr>();
         uint pid = 0;
-        if (app != IntPtr.Zero) { radici.Add(app); Win322.GetWindowThreadProcessId(app, out pid); }
-        Win322.EnumWindows((h, l) =>
+        if (app != IntPtr.Zero) { radici.Add(app); Win32.GetWindowThreadProcessId(app, out pid); }
+        Win32.EnumWindows((h, l) =>
         {
-            if (h == app || !Win322.IsWindowVisible(h)) return true;
-            uint p; Win322.GetWindowThreadProcessId(h, out p);
+            if (h == app || !Win32.IsWindowVisible(h)) return true;
+            uint p; Win32.GetWindowThreadProcessId(h, out p);
             // Roots are the target app window, every other visible window of the same process, and
             // any open popup menu (class #32768). With no app, pid stays 0 and only menus and the
             // taskbar are read.
-            if ((pid != 0 && p == pid) || Win322.Classe(h) == "#32768") radici.Add(h);
+            if ((pid != 0 && p == pid) || Win32.Classe(h) == "#32768") radici.Add(h);
             return true;
         }, IntPtr.Zero);
-        var tray = Win322.FindWindow("Shell_TrayWnd", null);
+        var tray = Win32.FindWindow("Shell_TrayWnd", null);
         if (tray != IntPtr.Zero) radici.Add(tray);
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var note = new System.Text.StringBuilder();
@@ -483,7 +483,7 @@ class Pannello : Form
                         // call into the other process.
                         var el = AutomationElement.FromHandle(h).FindAll(TreeScope.Subtree,
                             new PropertyCondition(AutomationElement.IsOffscreenProperty, false));
-                        nota.AppendLine(Win322.Classe(h) + " elementi=" + el.Count);
+                        nota.AppendLine(Win32.Classe(h) + " elementi=" + el.Count);
                         foreach (AutomationElement e in el)
                         {
                             string n = e.Cached.Name;
@@ -500,13 +500,13 @@ class Pannello : Form
                         }
                     }
                 }
-                catch (Exception ex) { nota.AppendLine(Win322.Classe(h) + " errore " + ex.Message); }
+                catch (Exception ex) { nota.AppendLine(Win32.Classe(h) + " errore " + ex.Message); }
             });
             th.IsBackground = true;
             th.Start();
             // Waits at least 500 ms and otherwise whatever is left of 3.5 s, e.g. 2.5 s if 1 s has
             // passed. On timeout the thread is left running and its loc and nota are never read.
-            if (!th.Join(Math.Max(500, 3500 - (int)sw.ElapsedMilliseconds))) { note.AppendLine(Win322.Classe(h) + " timeout"); continue; }
+            if (!th.Join(Math.Max(500, 3500 - (int)sw.ElapsedMilliseconds))) { note.AppendLine(Win32.Classe(h) + " timeout"); continue; }
             note.Append(nota.ToString());
             // Keeps the total at 1500 even when several windows each return up to 1500.
             voci.AddRange(loc.Take(1500 - voci.Count));

@@ -1,5 +1,5 @@
 /* Stand-in for Windows under Mono on Linux: the user32, gdi32, dwmapi and kernel32 functions that
-   Win322 declares (Vetrino.exe.config maps those DLLs here), done over the X display, plus Albero
+   Win32 declares (Vetrino.exe.config maps those DLLs here), done over the X display, plus Albero
    for the UI Automation stand-in. A Mono hwnd is an X window. */
 #define _GNU_SOURCE
 #include <X11/Xlib.h>

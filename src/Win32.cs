@@ -5,7 +5,7 @@ using System.Text;
 /// <summary>
 /// user32, gdi32, dwmapi and kernel32 as the program calls them.
 /// </summary>
-static class Win322
+static class Win32
 {
     public delegate IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam);
     public delegate bool EnumWindowsProc(IntPtr h, IntPtr lParam);
