@@ -18,7 +18,7 @@ class Pannello : Form
     /// The body carries a base64 screenshot; the serializer's default length limit would make
     /// Serialize throw.
     /// </summary>
-    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
     private readonly string lab;
     private string sessione;
