@@ -112,7 +112,7 @@ class Pannello : Form
             // the user's app while the panel has focus.
             var f = Win32.GetForegroundWindow();
             uint pid; Win32.GetWindowThreadProcessId(f, out pid);
-            if (f != IntPtr.Zero && pid != (uint)mio) ultimaApp = f;
+            if (f != IntPtr.Zero && pid != mio) ultimaApp = f;
         };
         t.Start();
 
@@ -248,10 +248,8 @@ class Pannello : Form
                                      invia.Left - xTesto - Program.ToPixels(8), campo.PreferredHeight);
 
         int y = m + riga;
-        var tut = new List<Voce>(voci);
-        var tutte = tut.OrderBy(v => v.Timestamp).ToList();
-        bool occupatoOra = occupato;
-        filo.Voci = tutte; filo.Attesa = occupatoOra || smisto; filo.AttesaTesto = occupato ? Localization.Pick("looking at your screen…", "guardo il tuo schermo…") : "…";
+        var tutte = voci.OrderBy(v => v.Timestamp).ToList();
+        filo.Voci = tutte; filo.Attesa = occupato || smisto; filo.AttesaTesto = occupato ? Localization.Pick("looking at your screen…", "guardo il tuo schermo…") : "…";
         filo.Visible = tutte.Count > 0 || filo.Attesa;
         if (filo.Visible)
         {
@@ -373,8 +371,7 @@ class Pannello : Form
             string url = (Environment.GetEnvironmentVariable("VETRINO_SCHERMO") ?? Program.Server) + "/api/schermo";
             await Program.Guscio.CopiaBiscotti();
             string risp = null;
-            string c2 = corpo;
-            int c = await Task.Run(() => Rete.Chiama(url, "POST", c2, 90000, out risp));
+            int c = await Task.Run(() => Rete.Chiama(url, "POST", corpo, 90000, out risp));
             // Only a 429 with code "robot" triggers the challenge, and the request is retried
             // once. If no token comes back, the 429 stays and ends up as an error message.
             if (c == 429 && Rete.GetString(Rete.Oggetto(risp), "code") == "robot")
