@@ -295,16 +295,16 @@ class Pannello : Form
     private async void Smista(string t)
     {
         smisto = true; Disponi();
-        string tipo = "", risp = null;
+        string app = "", risp = null;
         try
         {
             uint pid; Win32.GetWindowThreadProcessId(ultimaApp, out pid);
             // If the process is gone, the app name stays empty and the request is still sent.
-            tipo = System.Diagnostics.Process.GetProcessById((int)pid).ProcessName;
+            app = System.Diagnostics.Process.GetProcessById((int)pid).ProcessName;
         }
         catch { }
         var corpo = Json.Serialize(new Dictionary<string, object> {
-            ["testo"] = t, ["app"] = tipo, ["sistema"] = "windows" });
+            ["testo"] = t, ["app"] = app, ["sistema"] = "windows" });
         int c = await Task.Run(() =>
             Rete.Chiama(Program.Server + "/api/smista", "POST", corpo, 8000, out risp));
         smisto = false; Disponi();
@@ -379,9 +379,9 @@ class Pannello : Form
                 string tok = Turnstile.Chiedi(this, Program.Server);
                 if (tok != null)
                 {
-                    var c3 = Rete.Oggetto(corpo); c3["turnstile"] = tok;
-                    var c4 = Json.Serialize(c3);
-                    c = await Task.Run(() => Rete.Chiama(url, "POST", c4, 90000, out risp));
+                    var conToken = Rete.Oggetto(corpo); conToken["turnstile"] = tok;
+                    var corpoToken = Json.Serialize(conToken);
+                    c = await Task.Run(() => Rete.Chiama(url, "POST", corpoToken, 90000, out risp));
                 }
             }
             // If the panel was hidden during the request, the reply is discarded and the session
@@ -441,7 +441,7 @@ class Pannello : Form
 
     private static List<Dictionary<string, object>> Leggi(IntPtr app)
     {
-        var voci = new List<Dictionary<string, object>>();
+        var parole = new List<Dictionary<string, object>>();
         var sc = Screen.PrimaryScreen.Bounds;
         var radici = new List<IntPtr>();
         uint pid = 0;
@@ -463,7 +463,7 @@ class Pannello : Form
         foreach (var h in radici)
         {
             // New windows stop being read after 3 s in total or once 1500 labels are collected.
-            if (sw.ElapsedMilliseconds > 3000 || voci.Count >= 1500) break;
+            if (sw.ElapsedMilliseconds > 3000 || parole.Count >= 1500) break;
             var loc = new List<Dictionary<string, object>>();
             var nota = new System.Text.StringBuilder();
             var th = new System.Threading.Thread(() =>
@@ -506,11 +506,11 @@ class Pannello : Form
             if (!th.Join(Math.Max(500, 3500 - (int)sw.ElapsedMilliseconds))) { note.AppendLine(Win32.Classe(h) + " timeout"); continue; }
             note.Append(nota.ToString());
             // Keeps the total at 1500 even when several windows each return up to 1500.
-            voci.AddRange(loc.Take(1500 - voci.Count));
+            parole.AddRange(loc.Take(1500 - parole.Count));
         }
         if (Environment.GetEnvironmentVariable("VETRINO_DIAG") == "1")
-            try { File.WriteAllText(Path.Combine(Path.GetTempPath(), "vetrino-ax.txt"), note + "ms=" + sw.ElapsedMilliseconds + "\n" + string.Join("\n", voci.Select(d => d["t"] + " " + d["x"] + " " + d["y"]))); } catch { }
-        return voci;
+            try { File.WriteAllText(Path.Combine(Path.GetTempPath(), "vetrino-ax.txt"), note + "ms=" + sw.ElapsedMilliseconds + "\n" + string.Join("\n", parole.Select(d => d["t"] + " " + d["x"] + " " + d["y"]))); } catch { }
+        return parole;
     }
 
     /// <summary>
