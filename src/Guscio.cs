@@ -87,7 +87,7 @@ class Guscio : Form
             int m = Program.ToPixels(12);
             var l = new Label { Text = Localization.Pick("Screen helper: Ctrl+Alt+", "Aiuto sullo schermo: Ctrl+Alt+"), AutoSize = true, Location = new Point(m, m + 3) };
             var c = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(Program.ToPixels(200), m), Width = Program.ToPixels(60) };
-            c.Items.AddRange("ABCDEGHIJKLMNOPQRSTUVWXYZ".Select(x => (object)x.ToString()).ToArray());
+            c.Items.AddRange("ABCDEGHIJKLMNOPQRSTUVWXYZ".Select(x => x.ToString()).ToArray());
             c.SelectedItem = Scorciatoia.Lettera.ToString();
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(Program.ToPixels(230), Program.ToPixels(52)) };
             f.Controls.AddRange(new Control[] { l, c, ok }); f.AcceptButton = ok;
