@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 /// <summary>
@@ -10,7 +9,6 @@ using System.Windows.Forms;
 /// </summary>
 class Guscio : Form
 {
-    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     private readonly Filo filo = new Filo();
     private readonly TextBox campo = new TextBox();
     private readonly Bottone invia = new Bottone("↑", false);
@@ -56,7 +54,7 @@ class Guscio : Form
         filo.Voci.Add(new Voce(true, text)); attese++; Aggiorna();
         var d = new Dictionary<string, object> { ["testo"] = text, ["sistema"] = "windows" };
         if (immagine != null) d["immagine"] = immagine;
-        var corpo = Json.Serialize(d);
+        var corpo = Rete.Json.Serialize(d);
         string risp = null;
         int c = await Task.Run(() => Rete.Chiama(Program.Server + "/api/chat", "POST", corpo, 90000, out risp));
         var r = Rete.Oggetto(risp);

@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 /// </summary>
 static class Rete
 {
-    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+    public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
     /// <summary>
     /// Sends the JSON body and gives the HTTP status, with the reply read for error statuses too; 0 when
